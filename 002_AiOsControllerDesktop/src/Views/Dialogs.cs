@@ -8,14 +8,14 @@ public static class Dialogs
     public static readonly Avalonia.Media.FontFamily Mono =
         new("Cascadia Mono, Consolas, DejaVu Sans Mono, Menlo, monospace");
 
-    public static async Task MessageAsync(Window owner, string title, string text, bool large = false)
+    public static async Task MessageAsync(Window owner, string title, string text, bool mono = false)
     {
-        Control body = large
+        Control body = mono
             ? new TextBox { Text = text, IsReadOnly = true, AcceptsReturn = true,
                             TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                             FontFamily = Mono, FontSize = 13 }
             : new SelectableTextBlock { Text = text, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MaxWidth = 520 };
-        await ShowAsync(owner, title, body, large, ("OK", true, true));
+        await ShowAsync(owner, title, body, mono, ("OK", true, true));
     }
 
     public static async Task<bool> ConfirmAsync(Window owner, string title, string text,

@@ -624,7 +624,7 @@ public partial class MainWindow : Window
         SyncPicklistsWithSettings();
         BuildMenus();
         AddNotice("Command approval: " + SettingsWindow.ApprovalLabels[(int)mode] +
-                  (mode == ApprovalMode.AutoApproveSafe ? ". Risky commands will still ask." : "."), InfoBrush);
+                  (mode == ApprovalMode.AskForRiskyCommands ? ". Risky commands will still ask." : "."), InfoBrush);
     }
 
     private void SyncPicklistsWithSettings()
