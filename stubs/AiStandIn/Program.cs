@@ -43,10 +43,11 @@ public static class StandIn
                 return GeminiError(404, $"models/{model} is not found for API version v1beta, or is not supported for generateContent.", "NOT_FOUND");
             var body = await Body(req);
             var parts = body["contents"]?.AsArray().LastOrDefault()?["parts"]?.AsArray() ?? [];
-            var result = parts.FirstOrDefault(p => p?["functionResponse"] != null);
+            var lastPart = parts.LastOrDefault();
+            var result = lastPart?["functionResponse"] != null ? lastPart : null;
             var tool = Str(body["tools"]?[0]?["functionDeclarations"]?[0]?["name"]);
             var system = Join(body["systemInstruction"]);
-            var (text, command, i, o) = Answer(system, Join(result ?? parts), result != null, tool != null, system + Join(body["contents"]));
+            var (text, command, i, o) = Answer(system, Join(lastPart), result != null, tool != null, system + Join(body["contents"]));
             var part = command == null ? new JsonObject { ["text"] = text }
                 : new JsonObject { ["functionCall"] = new JsonObject { ["name"] = tool, ["args"] = Args(command) } };
             return Json(new JsonObject
@@ -72,10 +73,11 @@ public static class StandIn
             var model = Str(body["model"]) ?? "";
             if (!Claude.Contains(model)) return ClaudeError(404, "not_found_error", $"model: {model}");
             var content = body["messages"]?.AsArray().LastOrDefault()?["content"];
-            var result = (content as JsonArray)?.FirstOrDefault(b => Str(b?["type"]) == "tool_result");
+            var lastBlock = (content as JsonArray)?.LastOrDefault() ?? content;
+            var result = Str((lastBlock as JsonObject)?["type"]) == "tool_result" ? lastBlock : null;
             var tool = Str(body["tools"]?[0]?["name"]);
             var system = Join(body["system"]);
-            var (text, command, i, o) = Answer(system, Join(result ?? content), result != null, tool != null, system + Join(body["messages"]));
+            var (text, command, i, o) = Answer(system, Join(lastBlock), result != null, tool != null, system + Join(body["messages"]));
             var block = command == null ? new JsonObject { ["type"] = "text", ["text"] = text }
                 : new JsonObject { ["type"] = "tool_use", ["id"] = "toolu_" + Guid.NewGuid().ToString("N"), ["name"] = tool, ["input"] = Args(command) };
             return Json(new JsonObject
@@ -135,7 +137,7 @@ public static class StandIn
         if (command != null && tools) return Reply("", command);
         if (command != null && system.Contains("```run"))
             return Reply($"I will run `{command}` for you.\n\n```run\n{command}\n```");
-        return Reply("You said:\n\n" + string.Join("\n", last.Trim().Split('\n').Select(l => "> " + l.TrimEnd('\r'))));
+        return Reply("You said:\n\n" + last.Trim());
     }
 
     static string Summary(string result)

@@ -61,7 +61,7 @@ public sealed class ProviderTests(StandInFixture standIn) : IClassFixture<StandI
     {
         var reply = await Client(id).SendAsync("sys", [User("what does `ls` do?")], false, default);
         Assert.Empty(reply.Calls);
-        Assert.Equal("You said:\n\n> what does `ls` do?", reply.Text);
+        Assert.Equal("You said:\n\nwhat does `ls` do?", reply.Text);
     }
 
     [Fact]
