@@ -58,7 +58,7 @@ public enum ChatRole { User, Assistant, Tool }
 public sealed class ChatMessage
 {
     public ChatRole Role { get; init; }
-    public string Text { get; set; } = "";
+    public string Text { get; init; } = "";
     internal List<ToolCall> Calls { get; init; } = new();
     internal string? CallId { get; init; }
 }

@@ -32,7 +32,7 @@ public sealed class AppSettings
     };
 
     public string ActiveProvider { get; set; } = "gemini";
-    public Dictionary<string, ProviderSettings> Providers { get; set; } = new();
+    [JsonInclude] internal Dictionary<string, ProviderSettings> Providers { get; set; } = new();
     public ApprovalMode ApprovalMode { get; set; } = ApprovalMode.AskEveryCommand;
     public PrivacySettings Privacy { get; set; } = new();
     /// <summary>"light", "dark", anything else follows the system.</summary>
