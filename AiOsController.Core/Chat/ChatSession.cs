@@ -115,6 +115,7 @@ public sealed class ChatSession
     /// <summary>Runs a command of the user's own; its output joins the history for the AI.</summary>
     public async Task RunManualCommandAsync(string command, CancellationToken ct)
     {
+        command = Redactor.Unmask(command);
         try
         {
             Observer?.CommandStarting(command, false);
@@ -160,7 +161,7 @@ public sealed class ChatSession
 
     public string BuildSystemPromptAsSent() => IsMaskingActive ? Redactor.Mask(BuildSystemPrompt()) : BuildSystemPrompt();
 
-    public string PreviewMasked(string text) => Redactor.Mask(text);
+    public string PreviewMasked(string text) => Redactor.Preview(text);
 
     public string ExportMarkdown(bool masked = false)
     {

@@ -50,7 +50,7 @@ public sealed class SystemProfile
     {
         var sb = new StringBuilder();
         sb.AppendLine("- OS: " + OsName + (OsEdition != null ? " (" + OsEdition + ")" : ""));
-        sb.AppendLine("- Kernel: " + RuntimeInformation.OSDescription);
+        sb.AppendLine("- Kernel: " + Environment.OSVersion.VersionString);
         sb.AppendLine("- Architecture: " + Architecture);
         sb.AppendLine("- Computer: " + Environment.MachineName + ", user: " + Environment.UserName);
         sb.Append("- Elevated (administrator/root): " + (IsElevated ? "yes" : "no"));

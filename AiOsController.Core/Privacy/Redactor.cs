@@ -68,6 +68,26 @@ public sealed class Redactor
         lock (_entries) return _rx.Replace(text, Replace);
     }
 
+    /// <summary>Masks as <see cref="Mask"/> would, without adding new values to the table.</summary>
+    internal string Preview(string text)
+    {
+        lock (_entries)
+        {
+            int known = _entries.Count;
+            try { return _rx.Replace(text, Replace); }
+            finally
+            {
+                foreach (var e in _entries.Skip(known))
+                {
+                    _byValue.Remove(e.Value);
+                    _byToken.Remove(e.Token);
+                    _counts[e.Kind]--;
+                }
+                _entries.RemoveRange(known, _entries.Count - known);
+            }
+        }
+    }
+
     internal string Unmask(string text)
     {
         lock (_entries) return TokenRx.Replace(text, m => _byToken.TryGetValue(m.Value, out var v) ? v : m.Value);

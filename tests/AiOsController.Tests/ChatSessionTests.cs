@@ -96,7 +96,10 @@ public sealed class ChatSessionTests(StandInFixture standIn) : IClassFixture<Sta
         Assert.Equal(2, session.Redactor.Entries.Count);
         Assert.DoesNotContain("hunter2", session.ExportMarkdown(masked: true));
         Assert.Contains("hunter2", session.ExportMarkdown());
-        Assert.Contains("[LAN_IP_1]", session.BuildSystemPromptAsSent() + session.PreviewMasked("at 192.168.1.20"));
+        Assert.Equal("at [LAN_IP_1], [LAN_IP_2]", session.PreviewMasked("at 192.168.1.20, 10.0.0.5"));
+        Assert.Equal(2, session.Redactor.Entries.Count);
+        await session.RunManualCommandAsync("echo [LAN_IP_1]", default);
+        Assert.Contains("done:0:192.168.1.20", _observer.Events);
     }
 
     [Fact]
