@@ -77,12 +77,12 @@ public sealed class ChatSession
         {
             var m = _history[i];
             if (m.Role == ChatRole.Tool)
-                _history[i] = new ChatMessage { Role = ChatRole.User, Text = "[Command result]\n" + m.Text };
+                _history[i] = new ChatMessage { Role = ChatRole.User, Text = AiClients.ResultPrefix + m.Text };
             else if (m.Calls.Count > 0)
                 _history[i] = new ChatMessage
                 {
                     Role = ChatRole.Assistant,
-                    Text = string.Join("\n", m.Calls.Select(c => "[Asked to run] " + c.Command).Prepend(m.Text)).Trim(),
+                    Text = string.Join("\n", m.Calls.Select(c => AiClients.CallAsText(c.Command)).Prepend(m.Text)).Trim(),
                 };
         }
     }
@@ -159,7 +159,10 @@ public sealed class ChatSession
         return sb.ToString();
     }
 
-    public string BuildSystemPromptAsSent() => IsMaskingActive ? Redactor.Mask(BuildSystemPrompt()) : BuildSystemPrompt();
+    public string BuildSystemPromptAsSent() => Outgoing(BuildSystemPrompt());
+
+    /// <summary>Text as it leaves this computer: masked when masking is active.</summary>
+    private string Outgoing(string text) => IsMaskingActive ? Redactor.Mask(text) : text;
 
     public string PreviewMasked(string text) => Redactor.Preview(text);
 
@@ -231,18 +234,16 @@ public sealed class ChatSession
     private async Task<AiReply> AskAiAsync(CancellationToken ct)
     {
         Busy(true, "Waiting for " + ProviderDisplayName + "…");
-        bool masking = IsMaskingActive;
-        string Out(string s) => masking ? Redactor.Mask(s) : s;
         var sent = _history.Select(m => new ChatMessage
         {
             Role = m.Role,
-            Text = Out(m.Text),
+            Text = Outgoing(m.Text),
             CallId = m.CallId,
-            Calls = m.Calls.Select(c => c with { Command = Out(c.Command) }).ToList(),
+            Calls = m.Calls.Select(c => c with { Command = Outgoing(c.Command) }).ToList(),
         }).ToList();
-        var system = Out(BuildSystemPrompt());
-        Logger.Write("REQUEST", $"{ProviderDisplayName} / {ModelName}{(masking ? " (masked)" : "")}\n{sent[^1].Text}");
-        Observer?.MaskingUpdated(Redactor.Entries.Count, masking);
+        var system = BuildSystemPromptAsSent();
+        Logger.Write("REQUEST", $"{ProviderDisplayName} / {ModelName}{(IsMaskingActive ? " (masked)" : "")}\n{sent[^1].Text}");
+        Observer?.MaskingUpdated(Redactor.Entries.Count, IsMaskingActive);
 
         var reply = await CreateClient().SendAsync(system, sent, _settings.ApprovalMode != ApprovalMode.NeverRun, ct);
         TotalUsage += reply.Usage;

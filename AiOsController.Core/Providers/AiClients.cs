@@ -12,6 +12,12 @@ internal static class AiClients
     internal const string ToolDescription =
         "Run a command in the user's shell on this computer and get its output (stdout and stderr) and exit code.";
 
+    /// <summary>Starts a command's result when it goes to the AI as plain text.</summary>
+    internal const string ResultPrefix = "[Command result]\n";
+
+    /// <summary>A command call written as plain text, for requests that carry no tool blocks.</summary>
+    internal static string CallAsText(string command) => $"[Ran command] `{command}`";
+
     private static readonly JsonSerializerOptions Relaxed = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     internal static IAiClient Create(string providerId, string endpoint, string model, string? apiKey, HttpClient http)

@@ -24,7 +24,7 @@ internal sealed class ClaudeClient(HttpClient http, string endpoint, string mode
             {
                 AddPart(messages, "user", "content", offerCommandTool
                     ? new JsonObject { ["type"] = "tool_result", ["tool_use_id"] = m.CallId, ["content"] = m.Text }
-                    : Text("[Command result]\n" + m.Text));
+                    : Text(ResultPrefix + m.Text));
                 continue;
             }
             var role = m.Role == ChatRole.User ? "user" : "assistant";
@@ -33,7 +33,7 @@ internal sealed class ClaudeClient(HttpClient http, string endpoint, string mode
             foreach (var call in m.Calls)
                 AddPart(messages, role, "content", offerCommandTool
                     ? new JsonObject { ["type"] = "tool_use", ["id"] = call.Id, ["name"] = ToolName, ["input"] = CommandArgs(call.Command) }
-                    : Text($"[Ran command] `{call.Command}`"));
+                    : Text(CallAsText(call.Command)));
         }
         var body = new JsonObject
         {

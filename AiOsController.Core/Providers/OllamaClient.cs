@@ -60,7 +60,7 @@ public sealed partial class OllamaClient : IAiClient
         {
             if (m.Role == ChatRole.Tool)
                 messages.Add(runBlocks
-                    ? new JsonObject { ["role"] = "user", ["content"] = "[Command result]\n" + m.Text }
+                    ? new JsonObject { ["role"] = "user", ["content"] = ResultPrefix + m.Text }
                     : new JsonObject { ["role"] = "tool", ["content"] = m.Text, ["tool_name"] = ToolName });
             else if (m.Role == ChatRole.User)
                 messages.Add(new JsonObject { ["role"] = "user", ["content"] = m.Text });
