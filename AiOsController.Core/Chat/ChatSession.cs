@@ -18,6 +18,7 @@ public sealed class ChatSession
     private readonly List<ChatMessage> _history = new();
     private AppSettings _settings;
     private string _providerId;
+    private string? _modelWithoutTools;
 
     public IChatObserver? Observer { get; set; }
     public Func<ApprovalRequest, CancellationToken, Task<ApprovalDecision>>? ApprovalHandler { get; set; }
@@ -145,11 +146,13 @@ public sealed class ChatSession
         sb.AppendLine().AppendLine("COMMANDS");
         sb.AppendLine($"Commands run in {Shell.LanguageName} ({Shell.Executable}), " +
                       (Profile.IsElevated ? "with administrator/root rights." : "as a normal user without administrator/root rights."));
+        var tool = _providerId == "ollama" && _modelWithoutTools == ModelName
+            ? OllamaClient.RunBlockPrompt : "Use the run_command tool to run commands.";
         sb.AppendLine(_settings.ApprovalMode switch
         {
             ApprovalMode.NeverRun => "Chat-only mode: you cannot run commands. Explain, and give commands in fenced code blocks for the user to run.",
-            ApprovalMode.AskForRiskyCommands => "Use the run_command tool to run commands. Read-only commands run at once; risky ones (deleting, services, elevation, …) need the user's approval.",
-            _ => "Use the run_command tool to run commands. The user approves every command first and may edit or refuse it; a refusal comes with the user's reason.",
+            ApprovalMode.AskForRiskyCommands => tool + " Read-only commands run at once; risky ones (deleting, services, elevation, …) need the user's approval.",
+            _ => tool + " The user approves every command first and may edit or refuse it; a refusal comes with the user's reason.",
         });
         if (_settings.ApprovalMode != ApprovalMode.NeverRun)
             sb.AppendLine("Use non-interactive commands that finish on their own, prefer read-only checks, and run one step at a time.");
@@ -193,10 +196,12 @@ public sealed class ChatSession
             while (true)
             {
                 var reply = await AskAiAsync(ct);
+                if (reply.Text.Trim().Length == 0 && reply.Calls.Count == 0)
+                    return;
                 var message = new ChatMessage
                 {
                     Role = ChatRole.Assistant,
-                    Text = reply.Text.Trim(),
+                    Text = Redactor.Unmask(reply.Text.Trim()),
                     Calls = reply.Calls.Select(c => c with { Command = Redactor.Unmask(c.Command) }).ToList(),
                 };
                 _history.Add(message);
@@ -234,6 +239,10 @@ public sealed class ChatSession
     private async Task<AiReply> AskAiAsync(CancellationToken ct)
     {
         Busy(true, "Waiting for " + ProviderDisplayName + "…");
+        var client = CreateClient();
+        bool offerTool = _settings.ApprovalMode != ApprovalMode.NeverRun;
+        if (offerTool && client is OllamaClient ollama)
+            _modelWithoutTools = await ollama.SupportsToolsAsync(ct) ? null : ModelName;
         var sent = _history.Select(m => new ChatMessage
         {
             Role = m.Role,
@@ -245,7 +254,7 @@ public sealed class ChatSession
         Logger.Write("REQUEST", $"{ProviderDisplayName} / {ModelName}{(IsMaskingActive ? " (masked)" : "")}\n{sent[^1].Text}");
         Observer?.MaskingUpdated(Redactor.Entries.Count, IsMaskingActive);
 
-        var reply = await CreateClient().SendAsync(system, sent, _settings.ApprovalMode != ApprovalMode.NeverRun, ct);
+        var reply = await client.SendAsync(system, sent, offerTool, ct);
         TotalUsage += reply.Usage;
         Observer?.UsageUpdated(TotalUsage);
         Logger.Write("RESPONSE", reply.Text + string.Concat(reply.Calls.Select(c => "\n[run_command] " + c.Command)));

@@ -63,4 +63,5 @@ public sealed class ChatMessage
     internal string? CallId { get; init; }
 }
 
-internal sealed record ToolCall(string Id, string Command);
+/// <summary>A command the AI asked for; Signature is the opaque value Gemini wants back with the call.</summary>
+internal sealed record ToolCall(string Id, string Command, string? Signature = null);

@@ -32,8 +32,11 @@ public sealed class SystemProfile
         }
         else if (family == OsFamily.MacOs)
             name = "macOS " + Environment.OSVersion.Version;
-        else if (family == OsFamily.Windows)
+        else if (OperatingSystem.IsWindows())
+        {
             name = (Environment.OSVersion.Version.Build >= 22000 ? "Windows 11" : "Windows 10") + " (build " + Environment.OSVersion.Version.Build + ")";
+            edition = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "EditionID", null) as string;
+        }
 
         return new SystemProfile
         {

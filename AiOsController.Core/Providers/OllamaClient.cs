@@ -7,7 +7,7 @@ namespace AiOsController.Core.Providers;
 
 /// <summary>
 /// A local Ollama over /api/chat. Models without tool support run commands through ```run fenced
-/// blocks in their answer instead.
+/// blocks in their answer instead; the caller's system prompt then carries <see cref="RunBlockPrompt"/>.
 /// </summary>
 public sealed partial class OllamaClient : IAiClient
 {
@@ -54,7 +54,7 @@ public sealed partial class OllamaClient : IAiClient
         var messages = new JsonArray(new JsonObject
         {
             ["role"] = "system",
-            ["content"] = runBlocks ? systemPrompt + "\n\n" + RunBlockPrompt : systemPrompt,
+            ["content"] = systemPrompt,
         });
         foreach (var m in history)
         {

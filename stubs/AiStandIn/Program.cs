@@ -42,14 +42,18 @@ public static class StandIn
             if (!rest.EndsWith(":generateContent") || !Gemini.Contains(model))
                 return GeminiError(404, $"models/{model} is not found for API version v1beta, or is not supported for generateContent.", "NOT_FOUND");
             var body = await Body(req);
+            if ((body["contents"]?.AsArray() ?? []).SelectMany(c => c?["parts"]?.AsArray() ?? [])
+                .Any(p => p?["functionCall"] is { } call && Str(p["thoughtSignature"]) != Signature(call)))
+                return GeminiError(400, "Function call is missing a thought_signature in functionCall parts.", "INVALID_ARGUMENT");
             var parts = body["contents"]?.AsArray().LastOrDefault()?["parts"]?.AsArray() ?? [];
             var lastPart = parts.LastOrDefault();
             var result = lastPart?["functionResponse"] != null ? lastPart : null;
             var tool = Str(body["tools"]?[0]?["functionDeclarations"]?[0]?["name"]);
             var system = Join(body["systemInstruction"]);
             var (text, command, i, o) = Answer(system, Join(lastPart), result != null, tool != null, system + Join(body["contents"]));
+            var call = new JsonObject { ["name"] = tool, ["args"] = Args(command ?? "") };
             var part = command == null ? new JsonObject { ["text"] = text }
-                : new JsonObject { ["functionCall"] = new JsonObject { ["name"] = tool, ["args"] = Args(command) } };
+                : new JsonObject { ["functionCall"] = call, ["thoughtSignature"] = Signature(call) };
             return Json(new JsonObject
             {
                 ["candidates"] = new JsonArray(new JsonObject
@@ -162,6 +166,9 @@ public static class StandIn
     };
 
     static JsonObject Args(string command) => new() { ["command"] = command };
+    // The signature the stand-in gives a functionCall part and wants back with it: a hash of the call.
+    static string Signature(JsonNode call) => Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(
+        System.Text.Encoding.UTF8.GetBytes(Str(call["name"]) + "\n" + Str(call["args"]?["command"]))));
     static string Join(JsonNode? n) => string.Join("\n", Texts(n));
     static string? Str(JsonNode? n) => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
     static string ShortName(string? model) => (model ?? "").Replace(":latest", "");

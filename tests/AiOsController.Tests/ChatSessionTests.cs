@@ -29,9 +29,10 @@ public sealed class ChatSessionTests(StandInFixture standIn) : IClassFixture<Sta
     private readonly string _dir = Directory.CreateTempSubdirectory("aios-chat").FullName;
 
     private ChatSession Session(string provider = "gemini", ApprovalMode mode = ApprovalMode.AskEveryCommand,
-        Func<ApprovalRequest, ApprovalDecision>? decide = null)
+        Func<ApprovalRequest, ApprovalDecision>? decide = null, string? model = null)
     {
         var settings = new AppSettings { ActiveProvider = provider, ApprovalMode = mode };
+        if (model != null) settings.ForProvider(provider).Model = model;
         foreach (var id in new[] { "gemini", "claude", "ollama" })
         {
             settings.ForProvider(id).Endpoint = standIn.Url;
@@ -43,6 +44,7 @@ public sealed class ChatSessionTests(StandInFixture standIn) : IClassFixture<Sta
             ApprovalHandler = (r, _) => { _asked.Add(r); return Task.FromResult((decide ?? (x => ApprovalDecision.Run(x.Command)))(r)); },
         };
         session.Reset();
+        standIn.Requests.Clear();
         return session;
     }
 
@@ -71,6 +73,7 @@ public sealed class ChatSessionTests(StandInFixture standIn) : IClassFixture<Sta
         Assert.Equal(asks, _asked.Count == 1);
         Assert.Equal(runs, _observer.Events.Any(e => e.StartsWith("done:")));
         if (runs) Assert.Contains($"start:{!asks}:{command}", _observer.Events);
+        Assert.Equal(mode != ApprovalMode.NeverRun, standIn.Requests.Any(r => r.Contains("functionDeclarations")));
     }
 
     [Fact]
@@ -88,16 +91,20 @@ public sealed class ChatSessionTests(StandInFixture standIn) : IClassFixture<Sta
     public async Task MaskingHidesValuesFromCloudAndRestoresThemInCommands()
     {
         var session = Session();
-        await session.SendUserMessageAsync("my server 192.168.1.20, password=hunter2, run `echo 192.168.1.20`", default);
-        Assert.Contains("[LAN_IP_1]", _observer.Texts);
-        Assert.DoesNotContain("192.168.1.20", _observer.Texts);
-        Assert.DoesNotContain("hunter2", _observer.Texts);
+        const string text = "my server 192.168.1.20, password=hunter2, run `echo 192.168.1.20`";
+        await session.SendUserMessageAsync(text, default);
+        var sent = string.Join("\n", standIn.Requests);
+        Assert.Contains("[LAN_IP_1]", sent);
+        Assert.Contains("[PASSWORD_1]", sent);
+        Assert.DoesNotContain("192.168.1.20", sent);
+        Assert.DoesNotContain("hunter2", sent);
+        Assert.Contains("First line: `192.168.1.20`", _observer.Texts);
         Assert.Equal("echo 192.168.1.20", _asked[0].Command);
-        Assert.Equal(2, session.Redactor.Entries.Count);
+        Assert.Equal(2, session.Redactor.Entries.Count(e => text.Contains(e.Value)));
         Assert.DoesNotContain("hunter2", session.ExportMarkdown(masked: true));
         Assert.Contains("hunter2", session.ExportMarkdown());
         Assert.Equal("at [LAN_IP_1], [LAN_IP_2]", session.PreviewMasked("at 192.168.1.20, 10.0.0.5"));
-        Assert.Equal(2, session.Redactor.Entries.Count);
+        Assert.Equal(2, session.Redactor.Entries.Count(e => text.Contains(e.Value)));
         await session.RunManualCommandAsync("echo [LAN_IP_1]", default);
         Assert.Contains("done:0:192.168.1.20", _observer.Events);
     }
@@ -121,9 +128,37 @@ public sealed class ChatSessionTests(StandInFixture standIn) : IClassFixture<Sta
         SettingsStore.SetApiKey(settings, "claude", "k");
         session.ApplySettings(settings);
         await session.SendUserMessageAsync("and now?", default);
+        var toClaude = standIn.Requests.Last(r => r.StartsWith("/v1/messages "));
+        Assert.Contains("""{"type":"text","text":"[Ran command] `echo one`"}""", toClaude);
+        Assert.Contains("""{"type":"text","text":"[Command result]\nExit code: 0\none"}""", toClaude);
         Assert.DoesNotContain(_observer.Events, e => e.StartsWith("error:"));
         Assert.Equal(ChatRole.Assistant, session.History[^1].Role);
         Assert.Equal("Anthropic Claude", session.ProviderDisplayName);
+    }
+
+    [Fact]
+    public async Task AnEmptyReplyStaysOutOfTheHistory()
+    {
+        var session = Session("claude");
+        standIn.NextReply = """{"content":[],"usage":{"input_tokens":5,"output_tokens":0}}""";
+        await session.SendUserMessageAsync("hi", default);
+        Assert.Equal(ChatRole.User, session.History.Single().Role);
+        await session.SendUserMessageAsync("again", default);
+        Assert.DoesNotContain("""{"type":"text","text":""}""", standIn.Requests[^1]);
+        Assert.Contains("You said:\n\nagain", _observer.Texts);
+    }
+
+    [Fact]
+    public async Task AnOllamaModelWithoutToolsIsToldOfRunBlocksInThePromptItSees()
+    {
+        var session = Session("ollama", model: "phi4");
+        await session.SendUserMessageAsync("run `echo x`", default);
+        Assert.Contains("done:0:x", _observer.Events);
+        var prompt = session.BuildSystemPromptAsSent();
+        Assert.Contains("```run", prompt);
+        Assert.DoesNotContain("run_command", prompt);
+        var request = standIn.Requests.Last(r => r.StartsWith("/api/chat "));
+        Assert.Equal(prompt, (string?)System.Text.Json.Nodes.JsonNode.Parse(request[request.IndexOf(' ')..])!["messages"]![0]!["content"]);
     }
 
     [Fact]

@@ -24,7 +24,7 @@ public sealed class CliTests(StandInFixture standIn) : IClassFixture<StandInFixt
     private string Settings(string provider)
     {
         File.WriteAllText(Path.Combine(_dir, "settings.json"), $$"""
-            {"ActiveProvider":"{{provider}}","Providers":{
+            {"ActiveProvider":"{{provider}}","IncludeSystemProfile":false,"Providers":{
               "gemini":{"Endpoint":"{{standIn.Url}}","ApiKey":"k"},
               "claude":{"Endpoint":"{{standIn.Url}}"},
               "ollama":{"Endpoint":"{{standIn.Url}}"} } }

@@ -27,7 +27,7 @@ public sealed class DesktopTests(StandInFixture standIn) : IClassFixture<StandIn
     private MainWindow Open(string geminiKey = "\"k\"")
     {
         File.WriteAllText(Path.Combine(_dir, "settings.json"),
-            $$"""{"RenderMarkdown":false,"Providers":{"gemini":{"Endpoint":"{{standIn.Url}}","ApiKey":{{geminiKey}} } } }""");
+            $$"""{"RenderMarkdown":false,"IncludeSystemProfile":false,"Providers":{"gemini":{"Endpoint":"{{standIn.Url}}","ApiKey":{{geminiKey}} } } }""");
         typeof(MainWindow).Assembly.GetType("AiOsController.Desktop.Program")!
             .GetProperty("Args")!.SetValue(null, new[] { "--data-dir", _dir });
         var window = new MainWindow();

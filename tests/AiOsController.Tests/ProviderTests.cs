@@ -1,6 +1,7 @@
 using AiOsController.Core.Chat;
 using AiOsController.Core.Providers;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace AiOsController.Tests;
@@ -10,6 +11,24 @@ public sealed class StandInFixture : IAsyncLifetime
     private readonly WebApplication _app = StandIn.Create(0);
     public string Url => _app.Urls.First();
     public HttpClient Http { get; } = new();
+    /// <summary>The path and body of each request the stand-in received.</summary>
+    public List<string> Requests { get; } = new();
+    /// <summary>When set, the next POST is answered with this JSON instead of the stand-in's own answer.</summary>
+    public string? NextReply { get; set; }
+
+    public StandInFixture() => _app.Use(async (context, next) =>
+    {
+        context.Request.EnableBuffering();
+        Requests.Add(context.Request.Path + " " + await new StreamReader(context.Request.Body).ReadToEndAsync());
+        context.Request.Body.Position = 0;
+        if (context.Request.Method == "POST" && NextReply is { } reply)
+        {
+            NextReply = null;
+            context.Response.ContentType = "application/json";
+            await context.Response.WriteAsync(reply);
+        }
+        else await next();
+    });
 
     public Task InitializeAsync() => _app.StartAsync();
 
@@ -28,14 +47,14 @@ public sealed class ProviderTests(StandInFixture standIn) : IClassFixture<StandI
     private static ChatMessage User(string text) => new() { Role = ChatRole.User, Text = text };
 
     /// <summary>Asks for a command, then sends its result back.</summary>
-    private static async Task<(AiReply Call, AiReply Answer)> RunTurnAsync(IAiClient client)
+    private static async Task<(AiReply Call, AiReply Answer)> RunTurnAsync(IAiClient client, string system = "sys")
     {
         var history = new List<ChatMessage> { User("please run `uname -a`") };
-        var call = await client.SendAsync("sys", history, true, default);
+        var call = await client.SendAsync(system, history, true, default);
         Assert.Equal("uname -a", Assert.Single(call.Calls).Command);
         history.Add(new ChatMessage { Role = ChatRole.Assistant, Text = call.Text, Calls = [.. call.Calls] });
         history.Add(new ChatMessage { Role = ChatRole.Tool, CallId = call.Calls[0].Id, Text = "Exit code: 0\nLinux box\n" });
-        var answer = await client.SendAsync("sys", history, true, default);
+        var answer = await client.SendAsync(system, history, true, default);
         Assert.Contains("exit code 0", answer.Text);
         Assert.Empty(answer.Calls);
         return (call, answer);
@@ -67,7 +86,7 @@ public sealed class ProviderTests(StandInFixture standIn) : IClassFixture<StandI
     [Fact]
     public async Task An_ollama_model_without_tools_runs_commands_through_run_blocks()
     {
-        var (call, _) = await RunTurnAsync(Client("ollama", model: "phi4"));
+        var (call, _) = await RunTurnAsync(Client("ollama", model: "phi4"), OllamaClient.RunBlockPrompt);
         Assert.Equal("run_1", call.Calls[0].Id);
         Assert.DoesNotContain("```", call.Text);
     }
