@@ -47,10 +47,12 @@ internal static class Program
         Console.CancelKeyPress += (_, e) =>
         {
             // Ctrl+C during an answer stops that answer; otherwise it exits.
-            if (_turnCts != null)
+            // The field is read once: the turn's finally may dispose and clear it meanwhile.
+            var cts = _turnCts;
+            if (cts != null)
             {
                 e.Cancel = true;
-                _turnCts.Cancel();
+                try { cts.Cancel(); } catch (ObjectDisposedException) { }
             }
         };
 
@@ -357,8 +359,15 @@ internal static class Program
                 var path = arg ?? Path.Combine(Environment.CurrentDirectory,
                     $"chat_{DateTime.Now:yyyy-MM-dd_HH-mm}{(masked ? "_masked" : "")}.md");
                 // UTF-8 is written without a byte order mark.
-                File.WriteAllText(path, _session.ExportMarkdown(masked), new UTF8Encoding(false));
-                Write(ConsoleColor.Green, "Saved: " + path);
+                try
+                {
+                    File.WriteAllText(path, _session.ExportMarkdown(masked), new UTF8Encoding(false));
+                    Write(ConsoleColor.Green, "Saved: " + path);
+                }
+                catch (Exception ex)
+                {
+                    Write(ConsoleColor.Red, "Export failed: " + ex.Message);
+                }
                 return true;
             }
 

@@ -70,11 +70,12 @@ public sealed class CliTests(StandInFixture standIn) : IClassFixture<StandInFixt
     {
         var dir = Settings("gemini");
         var before = File.ReadAllText(Path.Combine(dir, "settings.json"));
-        var output = await RunAsync("\"\"\"\nmy ip 192.168.1.20\npassword=hunter2\n\"\"\"\n/masked\n/preview mac aa:bb:cc:dd:ee:ff\n/export-masked m.md\n/export all.md\n/new\n/masked\n/exit\n",
+        var output = await RunAsync("\"\"\"\nmy ip 192.168.1.20\npassword=hunter2\n\"\"\"\n/masked\n/preview mac aa:bb:cc:dd:ee:ff\n/export-masked m.md\n/export none/x.md\n/export all.md\n/new\n/masked\n/exit\n",
             "--data-dir", dir, "--no-save", "--provider", "gemini");
         Assert.Contains("[LAN_IP_1]       192.168.1.20", output);
         Assert.Contains("1 IP address, 1 password", output);
         Assert.Contains("mac [MAC_1]", output);
+        Assert.Contains("Export failed: ", output);
         Assert.DoesNotContain("hunter2", File.ReadAllText(Path.Combine(dir, "m.md")));
         Assert.Contains("hunter2", File.ReadAllText(Path.Combine(dir, "all.md")));
         Assert.Contains("Nothing has been masked in this chat yet.", output);

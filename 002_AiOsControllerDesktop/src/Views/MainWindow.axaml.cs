@@ -693,15 +693,18 @@ public partial class MainWindow : Window
         // its own 30 s timeout instead, so Esc does not stop it.
         RefreshModelsButton.IsEnabled = false;
         StatusText.Text = "Fetching model list…";
+        // The provider is taken before the fetch, as the picker may switch it while it runs.
+        var provider = _settings.ActiveProvider;
+        var providerName = _session.ProviderDisplayName;
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             var models = await _session.ListModelsAsync(cts.Token);
             // Fetched lists are kept per provider id, so switching back to a provider keeps its
             // fetched models in the ModelBox.
-            _fetchedModels[_settings.ActiveProvider] = models.ToList();
+            _fetchedModels[provider] = models.ToList();
             RefreshModelBox();
-            AddNotice($"{models.Count} models available for your {_session.ProviderDisplayName} key. Pick one in the Model list.", InfoBrush);
+            AddNotice($"{models.Count} models available for your {providerName} key. Pick one in the Model list.", InfoBrush);
         }
         catch (Exception ex)
         {
@@ -719,13 +722,15 @@ public partial class MainWindow : Window
         if (_cts != null) return;
         StatusText.Text = "Testing connection…";
         BusyBar.IsVisible = true;
+        // Named before the test, as the picker may switch the provider while it runs.
+        var tested = $"{_session.ProviderDisplayName} ({_session.ModelName})";
         try
         {
             // Separate 60 s timeout; like the model fetch, it does not go through the _cts/Stop
             // path.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             var reply = await _session.TestConnectionAsync(cts.Token);
-            AddNotice($"Connection OK — {_session.ProviderDisplayName} ({_session.ModelName}) answered: {reply}", InfoBrush, "Test");
+            AddNotice($"Connection OK — {tested} answered: {reply}", InfoBrush, "Test");
         }
         catch (Exception ex)
         {
