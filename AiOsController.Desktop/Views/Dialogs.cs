@@ -22,7 +22,7 @@ public static class Dialogs
         string yes = "Yes", string no = "Cancel")
     {
         var body = new TextBlock { Text = text, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MaxWidth = 520 };
-        var result = await ShowAsync(owner, title, body, false, (no, (object?)false, false), (yes, (object?)true, true));
+        var result = await ShowAsync(owner, title, body, false, (no, false, false), (yes, true, true));
         // Only the Yes button yields true; Escape or closing the window gives null, which counts
         // as false.
         return result is true;
@@ -40,7 +40,7 @@ public static class Dialogs
         body.Children.Add(box);
         var result = await ShowCoreAsync(owner, title, body, false,
             w => { dlgRef = w; box.Focus(); },
-            ("Cancel", (object?)null, false), ("OK", (object?)"ok", true)) as string;
+            ("Cancel", null, false), ("OK", "ok", true)) as string;
         // Cancel, Escape and closing the window all give null; accepted text is trimmed, so
         // whitespace-only input returns an empty string.
         return result == "ok" ? box.Text?.Trim() : null;

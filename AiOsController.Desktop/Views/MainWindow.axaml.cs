@@ -226,8 +226,7 @@ public partial class MainWindow : Window
         foreach (var p in AiProvider.All)
         {
             var item = new MenuItem { Header = (p.Id == _settings.ActiveProvider ? "●  " : "     ") + p.DisplayName };
-            var id = p.Id;
-            item.Click += (_, _) => SwitchProvider(id);
+            item.Click += (_, _) => SwitchProvider(p.Id);
             MenuProvider.Items.Add(item);
         }
 
@@ -265,8 +264,7 @@ public partial class MainWindow : Window
         {
             var item = new MenuItem { Header = s.Title + (s.ChangesSystem ? "   ⚠ changes system" : "") };
             ToolTip.SetTip(item, s.Description);
-            var script = s;
-            item.Click += async (_, _) => await RunDiagnosticAsync(script);
+            item.Click += async (_, _) => await RunDiagnosticAsync(s);
             MenuDiagnostics.Items.Add(item);
         }
         MenuDiagnostics.Items.Add(new Separator());
@@ -747,8 +745,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var picker = StorageProvider;
-            var file = await picker.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+            var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
             {
                 Title = masked ? "Export chat (masked, safe to share)" : "Export chat",
                 SuggestedFileName = $"chat_{DateTime.Now:yyyy-MM-dd_HH-mm}{(masked ? "_masked" : "")}.md",
@@ -1061,7 +1058,7 @@ public partial class MainWindow : Window
                 // SplitCodeFences yields around fences.
                 if (string.IsNullOrWhiteSpace(code)) continue;
                 panel.Children.Add(isCode
-                    ? (Control)CodeBlock(code, lang)
+                    ? CodeBlock(code, lang)
                     : new SelectableTextBlock { Text = code.Trim('\n'), TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = _settings.FontSize });
             }
             content = panel;
@@ -1173,7 +1170,7 @@ public partial class MainWindow : Window
     private void AddNotice(string text, Avalonia.Media.IBrush brush, string? title = null)
     {
         var body = new SelectableTextBlock { Text = text, TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = Math.Max(11, _settings.FontSize - 1) };
-        AppendToChat(title == null ? Bubble(brush, null, body) : Bubble(brush, title, body));
+        AppendToChat(Bubble(brush, title, body));
     }
 
     private Border Bubble(Avalonia.Media.IBrush background, string? title, Control body)

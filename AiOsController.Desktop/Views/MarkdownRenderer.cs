@@ -102,14 +102,13 @@ public sealed class MarkdownRenderer
     {
         var body = Text(q.Inlines, _fontSize);
         body.Opacity = 0.9;
-        var border = new Border
+        return new Border
         {
             BorderBrush = QuoteBarBrush,
             BorderThickness = new Thickness(3, 0, 0, 0),
             Padding = new Thickness(10, 4),
             Child = body
         };
-        return border;
     }
 
     /// <summary>Pipe tables: a bordered grid with a header row, per-column alignment, and
